@@ -23,6 +23,8 @@ public struct S2C_PrepareRespawn : IBroadcast
     public int OwnerId;
 }
 
+public struct C2S_BiteVisual : IBroadcast { }
+
 public struct S2C_BiteVisual : IBroadcast
 {
     public int BodyObjectId;

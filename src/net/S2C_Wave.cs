@@ -11,6 +11,8 @@ using UnityEngine;
 
 namespace FishVsHunters.net;
 
+public struct C2S_Wave : IBroadcast { }
+
 public struct S2C_Wave : IBroadcast
 {
     public int BodyObjectId;
