@@ -1,0 +1,68 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using BepInEx;
+using FishVsHunters.Example;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace FishVsHunters.Tests
+{
+    /// <summary>The plugin's state is static: every test class runs in this one collection.</summary>
+    [CollectionDefinition("plugin", DisableParallelization = true)]
+    public class PluginCollection { }
+
+    /// <summary>The plugin loaded once, as the example loads it, driven by the example's commands.</summary>
+    internal static class World
+    {
+        private static Host _host;
+        private static StringWriter _log;
+
+        internal static string ConfigDir { get; } = Path.Combine(Path.GetTempPath(), "fvh-tests-" + Guid.NewGuid().ToString("N"));
+
+        private static Host Load()
+        {
+            if (_host != null) return _host;
+            Paths.ConfigPath = ConfigDir;
+            _log = new StringWriter();
+            Console.SetOut(_log);
+            Host.LoadPlugins(typeof(Plugin).Assembly);
+            _host = new Host(_log);
+            _host.Frames(Host.FrameTime);
+            return _host;
+        }
+
+        /// <summary>Runs the commands and returns what they printed.</summary>
+        internal static string Run(params string[] commands)
+        {
+            var host = Load();
+            Console.SetOut(_log);
+            int start = _log.GetStringBuilder().Length;
+            foreach (var c in commands) host.Execute(c);
+            return _log.GetStringBuilder().ToString(start, _log.GetStringBuilder().Length - start);
+        }
+
+        /// <summary>A new hosted session with the host's human at its spawn.</summary>
+        internal static string Fresh(params string[] commands) =>
+            Run(new[] { "stop", "host", "wait 0.2" }.Concat(commands).ToArray());
+
+        /// <summary>Runs the example program itself in a working folder, with commands on its input.</summary>
+        internal static string RunExample(string workDir, params string[] commands)
+        {
+            var dll = Path.Combine(AppContext.BaseDirectory, "Example.dll");
+            var psi = new ProcessStartInfo("dotnet", $"\"{dll}\"")
+            {
+                WorkingDirectory = workDir, RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false,
+            };
+            using var p = Process.Start(psi);
+            p.StandardInput.Write(string.Join("\n", commands) + "\n");
+            p.StandardInput.Close();
+            var output = p.StandardOutput.ReadToEnd();
+            p.WaitForExit();
+            Assert.Equal(0, p.ExitCode);
+            return output;
+        }
+    }
+}
