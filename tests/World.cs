@@ -48,6 +48,27 @@ namespace FishVsHunters.Tests
         internal static string Fresh(params string[] commands) =>
             Run(new[] { "stop", "host", "wait 0.2" }.Concat(commands).ToArray());
 
+        internal static Player Player(string name) => GameSession.Find(name);
+        internal static Creature Body(string name) => Host.BodyOf(Player(name));
+        internal static match.FishRuntime Runtime(string name) => match.FishRegistry.GetByOwner(Player(name).Owner);
+
+        /// <summary>The texts the GUI drew in the last frame, one a line.</summary>
+        internal static string Hud() => string.Join("\n", UnityEngine.GUI.LastFrame.Select(c => c.Text));
+
+        /// <summary>Debug hotkeys on for the scope of a test.</summary>
+        internal static IDisposable DebugTools()
+        {
+            match.Config.DebugToolsEnabled.Value = true;
+            return new Undo(() => match.Config.DebugToolsEnabled.Value = false);
+        }
+
+        private sealed class Undo : IDisposable
+        {
+            private readonly Action _undo;
+            public Undo(Action undo) { _undo = undo; }
+            public void Dispose() => _undo();
+        }
+
         /// <summary>Runs the example program itself in a working folder, with commands on its input.</summary>
         internal static string RunExample(string workDir, params string[] commands)
         {

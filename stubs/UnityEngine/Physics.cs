@@ -124,6 +124,12 @@ namespace UnityEngine
             return best < float.MaxValue;
         }
 
+        private static bool Attached(Transform t, Transform root)
+        {
+            for (; t != null; t = t.parent) if (t == root) return true;
+            return false;
+        }
+
         /// <summary>One fixed step: integrate every free body, then report new contacts.</summary>
         internal static void Simulate(float dt)
         {
@@ -152,7 +158,7 @@ namespace UnityEngine
                 {
                     foreach (var other in all)
                     {
-                        if (other.GetComponentInParent<Rigidbody>() == rb) continue;
+                        if (Attached(other.transform, rb.transform)) continue;
                         var delta = other.transform.position - own.transform.position;
                         if (delta.magnitude > own.WorldRadius + other.WorldRadius) continue;
                         rb.touching++;
