@@ -512,7 +512,8 @@ namespace FishVsHunters.match
                 }
 
                 _fishBodyByHuman[human] = body;
-                FishBody.ApplyPresentation(body, entry.Scale, entry.MaxHp, entry.Mass);
+                // The server already holds the authoritative stats; an older roster must not undo them.
+                if (!body.IsServerInitialized) FishBody.ApplyPresentation(body, entry.Scale, entry.MaxHp, entry.Mass);
 
                 if (isLocal)
                 {
