@@ -83,5 +83,111 @@ namespace FishVsHunters.Tests
             Assert.Equal(22, body._hp.Value);
             Assert.DoesNotContain(Object.FindObjectsByType<Creature>(), c => c.SpawnableId == "cod" && c.Owner == null && c.transform.position.z > -21f && c.transform.position.z < -15f);
         }
+    
+        [Fact]
+        public void Job8_DashSonarBleedAndBloodScent()
+        {
+            World.Fresh("join Bob", "key F6", "wait 0.3");
+            var previous = Config.DebugSpeedBuildKey.Value;
+            Config.DebugSpeedBuildKey.Value = UnityEngine.InputSystem.Key.K;
+            try
+            {
+                using (World.DebugTools()) World.Run("key K", "wait 0.1");
+            }
+            finally { Config.DebugSpeedBuildKey.Value = previous; }
+            var body = World.Body("Host");
+            var bob = World.Player("Bob");
+            World.Run("key LeftCtrl 0.4", "wait 1");
+            Assert.True(body.Rig.linearVelocity.magnitude < 1f);
+            World.Run("key Q", "wait 0.02");
+            Assert.True(body.Rig.linearVelocity.z > 6f);
+            World.Run("wait 1", "key Q", "wait 0.02");
+            Assert.True(body.Rig.linearVelocity.magnitude < 1f);
+
+            World.Run("move Bob 0 -0.5 -30", "key E", "wait 0.1");
+            Assert.Contains("СОНАР", World.Hud());
+            Assert.Matches("Bob: 1[01]м", World.Hud());
+
+            bob.transform.position = body.transform.position + new Vector3(1f, -0.5f, 0f);
+            World.Run("wait 0.05", "click");
+            int bitten = 100 - Mathf.RoundToInt(World.Runtime("Host").Stats.BiteDamage);
+            Assert.Equal(bitten, bob.Vitals.Health);
+            World.Run("wait 2.1");
+            Assert.InRange(bob.Vitals.Health, bitten - 9 * 3, bitten - 9 * 2);
+
+            var runtime = World.Runtime("Host");
+            runtime.Stacks[MutationId.BloodScent] = 1;
+            net.NetHub.SendPrivateState(runtime);
+            World.Run("hurt Bob 20", "wait 1.1");
+            Assert.Contains("КРОВАВЫЙ НЮХ", World.Hud());
+        }
+
+        [Fact]
+        public void Job8_RamHurtsAHunterAboveTheMinimumSpeedOncePerCooldown()
+        {
+            World.Fresh("join Bob", "key F6", "wait 0.3");
+            using (World.DebugTools()) World.Run("key F1", "wait 0.1");
+            var body = World.Body("Host");
+            World.Run("key LeftCtrl 0.4", "wait 1");
+            var p = body.transform.position;
+            World.Run($"move Bob {p.x} {p.y - 0.9f} {p.z + 8f}");
+            var output = World.Run("key W 2.5");
+            Assert.True(System.Text.RegularExpressions.Regex.Matches(output, "RAM -> Bob").Count == 1, output);
+            Assert.InRange(World.Player("Bob").Vitals.Health, 100 - 80, 100 - 15);
+        }
+
+        [Fact]
+        public void Job8_TidalWaveHurtsHuntersSwellsTheSeaAndPushesTheBoat()
+        {
+            World.Fresh("join Bob", "key F6", "wait 0.3");
+            using (World.DebugTools()) World.Run("key F4", "wait 0.1");
+            var runtime = World.Runtime("Host");
+            runtime.Stacks[MutationId.TidalWave] = 1;
+            net.NetHub.SendPrivateState(runtime);
+            var boat = BoatManager.Boat.HiddenPhysicsRig.transform;
+            var boatStart = boat.position;
+            World.Run("move Bob 0 -0.5 -30", "look 1200 0", "wait 0.5", "key R", "wait 0.1");
+            Assert.Equal(75, World.Player("Bob").Vitals.Health);
+            Assert.Equal((0.1f * 15f, 0.05f * 15f), WaterManager.WaveHeights);
+            World.Run("wait 4");
+            Assert.True(Vector3.Distance(boat.position, boatStart) > 1f);
+            Assert.Equal((0.1f, 0.05f), WaterManager.WaveHeights);
+        }
+    
+        [Fact]
+        public void Job9_ArmorRegenerationHungerAndTheHiddenHuman()
+        {
+            World.Fresh("join Bob", "key F6", "wait 0.3");
+            using (World.DebugTools()) World.Run("key F1", "wait 0.1");
+            var body = World.Body("Host");
+            var runtime = World.Runtime("Host");
+            Assert.Equal(15f, runtime.Stats.ArmorPercent);
+            int hp = body._hp.Value;
+            using (World.DebugTools()) World.Run("key F12", "wait 0.05");
+            Assert.Equal(hp - 21, body._hp.Value);
+            body.ServerChangeHp(1);
+            Assert.Equal(hp - 22, body._hp.Value);
+
+            runtime.Level = 30;
+            runtime.Stacks[MutationId.Regeneration] = 2;
+            hp = body._hp.Value;
+            World.Run("wait 4.5");
+            Assert.Equal(hp, body._hp.Value);
+            World.Run("wait 1.5");
+            Assert.InRange(body._hp.Value, hp + 8, hp + 16);
+            World.Run("wait 5");
+            Assert.Equal(body.MaxHp, body._hp.Value);
+
+            var host = World.Player("Host");
+            var bob = World.Player("Bob");
+            Assert.True(host.Vitals.Fullness > 99.9f);
+            Assert.True(bob.Vitals.Fullness < 99f);
+            World.Run("hurt Host 50");
+            Assert.Equal(100, host.Vitals.Health);
+            host.transform.position = new Vector3(0f, -5f, -20f);
+            World.Run("move Bob 3 -5 -20", "wait 0.1");
+            Assert.False(host.Underwater.SoundsPlaying);
+            Assert.True(bob.Underwater.SoundsPlaying);
+        }
     }
 }

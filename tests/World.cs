@@ -46,7 +46,7 @@ namespace FishVsHunters.Tests
 
         /// <summary>A new hosted session with the host's human at its spawn.</summary>
         internal static string Fresh(params string[] commands) =>
-            Run(new[] { "stop", "host", "wait 0.2" }.Concat(commands).ToArray());
+            Run(new[] { "stop", "host " + Guid.NewGuid().ToString("N"), "wait 0.2" }.Concat(commands).ToArray());
 
         internal static Player Player(string name) => GameSession.Find(name);
         internal static Creature Body(string name) => Host.BodyOf(Player(name));
