@@ -172,7 +172,7 @@ namespace FishVsHunters.Example
         private void Hook(string id)
         {
             var from = global::Player.LocalPlayer != null ? global::Player.LocalPlayer.transform.position : Vector3.zero;
-            var creature = UnityEngine.Object.FindObjectsByType<Creature>().Where(c => c.SpawnableId == id && c.IsServerInitialized)
+            var creature = UnityEngine.Object.FindObjectsByType<Creature>().Where(c => c.SpawnableId == id && c.IsServerInitialized && c.Owner == null)
                 .OrderBy(c => Vector3.Distance(c.transform.position, from)).FirstOrDefault() ?? throw new ArgumentException("no creature " + id);
             var rod = ItemManager.Instance.SpawnNewItem(GameInfo.GetSpawnable("rod"), from, Quaternion.identity);
             creature.SetAttachedRod(rod);

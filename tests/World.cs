@@ -45,8 +45,12 @@ namespace FishVsHunters.Tests
         }
 
         /// <summary>A new hosted session with the host's human at its spawn.</summary>
-        internal static string Fresh(params string[] commands) =>
-            Run(new[] { "stop", "host " + Guid.NewGuid().ToString("N"), "wait 0.2" }.Concat(commands).ToArray());
+        internal static string Fresh(params string[] commands)
+        {
+            Run("stop");
+            match.Config.AutoRestartRounds.Value = true;
+            return Run(new[] { "host " + Guid.NewGuid().ToString("N"), "wait 0.2" }.Concat(commands).ToArray());
+        }
 
         internal static Player Player(string name) => GameSession.Find(name);
         internal static Creature Body(string name) => Host.BodyOf(Player(name));
