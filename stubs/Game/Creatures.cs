@@ -147,9 +147,9 @@ public class BowheadWhale : Fish
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void FixedUpdate()
     {
-        if (!IsServerInitialized || IsDead || Rig == null) return;
+        if (!IsServerInitialized || IsDead) return;
         if (transform.position.y < WaterManager.GetWaterHeight(transform.position) - 3f)
-            Rig.linearVelocity += new Vector3(0f, 0.05f, 0f);
+            transform.position += new Vector3(0f, 1f * Time.fixedDeltaTime, 0f);
     }
 }
 
