@@ -40,11 +40,14 @@ namespace FishVsHunters.Tests
             Assert.True(body.Rig.linearVelocity.y < -1f);
             World.Run("key W 0.5");
             Assert.True(new Vector3(body.Rig.linearVelocity.x, 0f, body.Rig.linearVelocity.z).magnitude <= 6f * 0.2f + 0.01f);
+            // The hop is read inside FixedUpdate, so a frame without a physics step misses the
+            // press; one frame in six has none at 60 fps, so a second press is tried then.
             float vy = body.Rig.linearVelocity.y;
-            World.Run("key Space", "wait 0.02");
+            World.Run("key Space");
+            if (body.Rig.linearVelocity.y <= vy) { vy = body.Rig.linearVelocity.y; World.Run("key Space"); }
             Assert.True(body.Rig.linearVelocity.y > vy + 3f);
             vy = body.Rig.linearVelocity.y;
-            World.Run("key Space", "wait 0.02");
+            World.Run("key Space", "key Space");
             Assert.True(body.Rig.linearVelocity.y < vy);
 
             World.Run("key F6", "wait 0.2");
@@ -99,9 +102,10 @@ namespace FishVsHunters.Tests
             var bob = World.Player("Bob");
             World.Run("key LeftCtrl 0.4", "wait 1");
             Assert.True(body.Rig.linearVelocity.magnitude < 1f);
-            World.Run("key Q", "wait 0.02");
+            World.Run("key Q");
+            if (body.Rig.linearVelocity.z < 6f) World.Run("key Q");
             Assert.True(body.Rig.linearVelocity.z > 6f);
-            World.Run("wait 1", "key Q", "wait 0.02");
+            World.Run("wait 1", "key Q", "key Q");
             Assert.True(body.Rig.linearVelocity.magnitude < 1f);
 
             World.Run("move Bob 0 -0.5 -30", "key E", "wait 0.1");

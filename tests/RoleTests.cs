@@ -33,12 +33,20 @@ namespace FishVsHunters.Tests
         }
 
         [Fact]
-        public void Job2_AThirdFishIsRefusedWhenTwoPlay()
+        public void Job2_RequestsAreRefusedWhenSlotsAreFullOrThePlayerCannotBeAFish()
         {
-            var output = World.Fresh("join A", "join B", "wait 0.1", "send A become", "send B become", "wait 0.2", "key F6", "wait 0.2");
+            var output = World.Fresh("join A", "join B", "join C", "wait 0.1", "send A become", "send B become", "wait 0.2", "send A become", "key F6", "wait 0.2");
+            Assert.Contains("conn#1 request denied: already a fish.", output);
             Assert.Contains("Fish slots full (2/2), request denied.", output);
             Assert.Null(Host.BodyOf(GameSession.Find("Host")));
             Assert.Equal(2, FishRegistry.All.Count);
+
+            World.Run("send A leave", "hurt C 100", "wait 0.2", "send C become", "wait 0.2");
+            Assert.Null(Host.BodyOf(GameSession.Find("C")));
+            var ghost = FishNet.Managing.NetworkManager.Instance.ConnectRemote();
+            ghost.SendToServer(new net.C2S_BecomeFishRequest());
+            Assert.Contains($"conn#{ghost.ClientId} request denied: matching Player is not spawned yet.", World.Run("wait 0.1"));
+            Assert.Single(FishRegistry.All);
         }
     }
 }
