@@ -24,6 +24,10 @@ namespace FishVsHunters.Tests
             Assert.Equal((1, 1, 1), (Loaded(0), Loaded(1), (int)OnlineIslandManager.CurIsland));
             Assert.Equal(new Vector3(1000f, 1f, -20f), World.Player("Bob").transform.position);
             Assert.Contains(GameSession.Connection("Bob").ReadInbox(), m => m is net.S2C_IslandResidency r && r.Current == 1 && r.Builds == "1,2");
+            World.Run("move Bob 1000 1 -105", "travel 0", "wait 2");
+            Assert.Equal((1, 1, 0), (Loaded(0), Loaded(1), (int)OnlineIslandManager.CurIsland));
+            World.Run("move Bob 0 1 -85", "travel 1", "wait 2");
+            Assert.Equal((1, 1, 1), (Loaded(0), Loaded(1), (int)OnlineIslandManager.CurIsland));
 
             World.Run("move Host 1000 -1 -20", "wait 8");
             Assert.Equal(1, Loaded(0));
