@@ -25,7 +25,8 @@ namespace BepInEx
 
     public static class Paths
     {
-        public static string ConfigPath { get; set; } = Path.Combine(Environment.CurrentDirectory, "BepInEx", "config");
+        /// <summary>Set by the loader before any plugin starts.</summary>
+        public static string ConfigPath { get; set; }
     }
 
     public class BaseUnityPlugin : MonoBehaviour

@@ -117,11 +117,15 @@ public class Creature : Item
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected virtual void UpdateMovement() { }
 
+    /// <summary>The velocity of the creature's own gait.</summary>
+    public Vector3 WalkVelocity { get; private set; }
+
     /// <summary>The game's own gait: drift along the heading while turning slowly.</summary>
     internal void Wander(float speed, float turn)
     {
         transform.rotation = Quaternion.Euler(0f, transform.eulerAngles.y + turn * Time.deltaTime, 0f);
-        if (Rig != null && !Rig.isKinematic) Rig.linearVelocity = transform.forward * speed;
+        WalkVelocity = transform.forward * speed;
+        if (Rig != null && !Rig.isKinematic) Rig.linearVelocity = WalkVelocity;
     }
 }
 
@@ -155,26 +159,14 @@ public class BowheadWhale : Fish
 
 public class Crab : Creature
 {
-    public Vector3 WalkVelocity { get; private set; }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
-    protected override void UpdateMovement()
-    {
-        Wander(1.2f, 30f);
-        WalkVelocity = transform.forward * 1.2f;
-    }
+    protected override void UpdateMovement() => Wander(1.2f, 30f);
 }
 
 public class Spidercrab : Creature
 {
-    public Vector3 WalkVelocity { get; private set; }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
-    protected override void UpdateMovement()
-    {
-        Wander(2f, 15f);
-        WalkVelocity = transform.forward * 2f;
-    }
+    protected override void UpdateMovement() => Wander(2f, 15f);
 }
 
 public class CrabLegs : MonoBehaviour
@@ -183,11 +175,7 @@ public class CrabLegs : MonoBehaviour
     public Vector3 LastVelocity { get; private set; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public Vector3 GetHorizontalVelocity()
-    {
-        var c = GetComponentInParent<Creature>();
-        return c is Crab crab ? crab.WalkVelocity : c is Spidercrab s ? s.WalkVelocity : Vector3.zero;
-    }
+    public Vector3 GetHorizontalVelocity() => GetComponentInParent<Creature>().WalkVelocity;
 
     private void Update() => LastVelocity = GetHorizontalVelocity();
 }
