@@ -189,12 +189,14 @@ namespace FishVsHunters.Example
             foreach (var c in UnityEngine.Object.FindObjectsByType<Creature>().Where(c => c.IsServerInitialized).OrderBy(c => c.ObjectId))
             {
                 var comps = string.Join(",", c.GetComponentsInChildren<MonoBehaviour>(false).Where(x => x.gameObject == c.gameObject && x.GetType().Name.StartsWith("Fish")).Select(x => x.GetType().Name));
-                _out.WriteLine($"  creature {c.SpawnableId} #{c.ObjectId} pos={c.transform.position} hp={c._hp.Value}/{c.MaxHp} owner={(c.Owner != null ? c.Owner.ToString() : "none")} scale={c.transform.localScale.x:0.00} {comps}");
+                var legs = c.GetComponentsInChildren<CrabLegs>(false).FirstOrDefault();
+                _out.WriteLine($"  creature {c.SpawnableId} #{c.ObjectId} pos={c.transform.position} hp={c._hp.Value}/{c.MaxHp} owner={(c.Owner != null ? c.Owner.ToString() : "none")} scale={c.transform.localScale.x:0.00}{(legs != null ? " legs=" + legs.LastVelocity : "")} {comps}");
             }
             var loaded = Enumerable.Range(0, UnityEngine.SceneManagement.SceneManager.sceneCount)
                 .Select(UnityEngine.SceneManagement.SceneManager.GetSceneAt).Where(s => s.buildIndex > 0).Select(s => s.buildIndex - 1);
             _out.WriteLine($"  islands loaded=[{string.Join(",", loaded)}] current={OnlineIslandManager.CurIsland}");
             if (BoatManager.Boat != null) _out.WriteLine($"  boat pos={BoatManager.Boat.HiddenPhysicsRig.transform.position}");
+            _out.WriteLine($"  sea swell={WaterManager.WaveHeights} fog={RenderSettings.fogDensity} effects=[{string.Join(", ", VFXManager.Played.Select(p => p.Key + " x" + p.Value))}]");
         }
     }
 }

@@ -118,7 +118,7 @@ public class Creature : Item
     protected virtual void UpdateMovement() { }
 
     /// <summary>The velocity of the creature's own gait.</summary>
-    public Vector3 WalkVelocity { get; private set; }
+    internal Vector3 WalkVelocity { get; private set; }
 
     /// <summary>The game's own gait: drift along the heading while turning slowly.</summary>
     internal void Wander(float speed, float turn)

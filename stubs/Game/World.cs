@@ -186,7 +186,6 @@ public class WaterManager : MonoBehaviour
     private Material _waterMat;
 
     public static float SeaLevel => 0f;
-    public Material WaterMaterial => _waterMat;
 
     private void Awake()
     {
