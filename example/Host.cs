@@ -48,7 +48,7 @@ namespace FishVsHunters.Example
             if (parts.Length == 0 || parts[0].StartsWith("#")) return true;
             _out.WriteLine("> " + line.Trim());
             try { return Run(parts); }
-            catch (Exception e) when (e is FormatException || e is KeyNotFoundException || e is IndexOutOfRangeException || e is ArgumentException)
+            catch (Exception e)
             {
                 _out.WriteLine("? " + e.Message);
                 return true;

@@ -219,6 +219,7 @@ public class BoatManager : MonoBehaviour
     internal void Build(Vector3 position, Quaternion rotation)
     {
         var go = new GameObject("Boat");
+        go.transform.SetParent(transform, false);
         var rb = go.AddComponent<Rigidbody>();
         rb.useGravity = false;
         rb.linearDamping = 1f;
