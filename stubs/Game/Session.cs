@@ -129,7 +129,7 @@ public static class GameSession
     private static List<Player> _passengers = new List<Player>();
     private static bool _arrived;
 
-    public static bool Running => _session != null;
+    private static bool Running => _session != null;
 
     public static void Host(string world)
     {

@@ -64,7 +64,6 @@ namespace UnityEngine
         public Transform transform { get; }
         public int layer { get; set; }
         public Scene scene { get; internal set; }
-        public bool activeSelf => _active;
         public bool activeInHierarchy => _active && !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
         public GameObject(string name)
@@ -226,9 +225,6 @@ namespace UnityEngine
             get => parentRef != null && !parentRef.destroyed ? parentRef : null;
             set => SetParent(value, true);
         }
-
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
 
         public void SetParent(Transform newParent, bool worldPositionStays)
         {

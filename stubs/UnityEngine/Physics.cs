@@ -75,8 +75,6 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public float distance { get; internal set; }
-        public Vector3 point { get; internal set; }
-        public Collider collider { get; internal set; }
     }
 
     public struct JointSpring
@@ -119,7 +117,7 @@ namespace UnityEngine
                 if (t < 0f) t = q <= 0f ? 0f : -b + Mathf.Sqrt(disc);
                 if (t < 0f || t > maxDistance || t >= best) continue;
                 best = t;
-                hitInfo = new RaycastHit { distance = t, point = origin + dir * t, collider = c };
+                hitInfo = new RaycastHit { distance = t };
             }
             return best < float.MaxValue;
         }
