@@ -108,7 +108,8 @@ namespace FishNet.Object.Synchronizing
 
 namespace FishNet.Managing
 {
-    /// <summary>The network manager object in the frame loop; it delivers queued messages each frame.</summary>
+    /// <summary>The network manager object in the frame loop; it delivers queued messages at the start of each frame.</summary>
+    [DefaultExecutionOrder(-32000)]
     public sealed class NetworkManager : MonoBehaviour
     {
         private readonly Queue<Action> _queue = new Queue<Action>();
