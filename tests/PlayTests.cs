@@ -85,6 +85,10 @@ namespace FishVsHunters.Tests
             Assert.Equal(32, runtime.Xp);
             Assert.Equal(22, body._hp.Value);
             Assert.DoesNotContain(Object.FindObjectsByType<Creature>(), c => c.SpawnableId == "cod" && c.Owner == null && c.transform.position.z > -21f && c.transform.position.z < -15f);
+
+            World.Run("hurt Bob 80", "move Bob 1 -0.5 -20", "wait 0.6");
+            Assert.Contains("HIT -> Bob (-12hp) [KILL]", World.Run("click", "wait 0.1"));
+            Assert.Equal(32 + 12 + Config.XpFromHunterKill.Value, runtime.Xp);
         }
     
         [Fact]
