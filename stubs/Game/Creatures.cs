@@ -221,7 +221,6 @@ public class GameInfo
                 item.SpawnableId = id;
                 _spawnables[id] = item;
             }
-            return 0;
         });
     }
 

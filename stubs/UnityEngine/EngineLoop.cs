@@ -49,10 +49,10 @@ namespace UnityEngine
         public static void Quit() => Broadcast("OnApplicationQuit");
 
         /// <summary>Builds prefab objects: they are kept out of the world until instantiated.</summary>
-        public static T Prefab<T>(Func<T> build)
+        internal static void Prefab(Action build)
         {
             BuildingPrefab = true;
-            try { return build(); }
+            try { build(); }
             finally { BuildingPrefab = false; }
         }
 

@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum ForceMode { Force, Acceleration, Impulse, VelocityChange }
+    public enum ForceMode { VelocityChange }
 
     [System.Flags]
     public enum RigidbodyConstraints
@@ -31,16 +31,9 @@ namespace UnityEngine
 
         public void MoveRotation(Quaternion rot) => transform.rotation = rot;
 
-        public void AddForce(Vector3 force, ForceMode mode) => linearVelocity += Delta(force, mode);
-        public void AddTorque(Vector3 torque, ForceMode mode) => angularVelocity += Delta(torque, mode);
-
-        private Vector3 Delta(Vector3 v, ForceMode mode) => mode switch
-        {
-            ForceMode.VelocityChange => v,
-            ForceMode.Impulse => v / mass,
-            ForceMode.Acceleration => v * Time.fixedDeltaTime,
-            _ => v * (Time.fixedDeltaTime / mass),
-        };
+        /// <summary>VelocityChange, the one mode the plugin uses, changes the velocity at once.</summary>
+        public void AddForce(Vector3 force, ForceMode mode) => linearVelocity += force;
+        public void AddTorque(Vector3 torque, ForceMode mode) => angularVelocity += torque;
     }
 
     public class Collider : Component

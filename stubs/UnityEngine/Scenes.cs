@@ -62,23 +62,24 @@ namespace UnityEngine.SceneManagement
 
         public static AsyncOperation UnloadSceneAsync(Scene scene)
         {
-            var op = new AsyncOperation { FramesLeft = 1 };
-            op.Complete = () =>
-            {
-                if (Loaded.RemoveAll(s => s.handle == scene.handle) == 0) return;
-                foreach (var go in EngineLoop.objects.Where(g => g.scene.handle == scene.handle && g.transform.parent == null).ToList())
-                    EngineLoop.DestroyNow(go);
-                Debug.Log($"[Scene] unloaded build {scene.buildIndex}");
-            };
+            var op = new AsyncOperation { FramesLeft = 1, Complete = () => Unload(scene) };
             Pending.Add(op);
             return op;
+        }
+
+        private static void Unload(Scene scene)
+        {
+            if (Loaded.RemoveAll(s => s.handle == scene.handle) == 0) return;
+            foreach (var go in EngineLoop.objects.Where(g => g.scene.handle == scene.handle && g.transform.parent == null).ToList())
+                EngineLoop.DestroyNow(go);
+            Debug.Log($"[Scene] unloaded build {scene.buildIndex}");
         }
 
         /// <summary>Unloads every scene but the main one at once (the session ends).</summary>
         internal static void UnloadAll()
         {
             Pending.Clear();
-            foreach (var scene in Loaded.Where(s => s.handle != Main.handle).ToList()) { var op = UnloadSceneAsync(scene); op.FramesLeft = 0; Tick(); }
+            foreach (var scene in Loaded.Where(s => s.handle != Main.handle).ToList()) Unload(scene);
         }
 
         internal static void Tick()
