@@ -40,14 +40,11 @@ namespace FishVsHunters.Tests
             Assert.True(body.Rig.linearVelocity.y < -1f);
             World.Run("key W 0.5");
             Assert.True(new Vector3(body.Rig.linearVelocity.x, 0f, body.Rig.linearVelocity.z).magnitude <= 6f * 0.2f + 0.01f);
-            // The hop is read inside FixedUpdate, so a frame without a physics step misses the
-            // press; one frame in six has none at 60 fps, so a second press is tried then.
             float vy = body.Rig.linearVelocity.y;
-            World.Run("key Space");
-            if (body.Rig.linearVelocity.y <= vy) { vy = body.Rig.linearVelocity.y; World.Run("key Space"); }
+            World.Run("key Space", "wait 0.05");
             Assert.True(body.Rig.linearVelocity.y > vy + 3f);
             vy = body.Rig.linearVelocity.y;
-            World.Run("key Space", "key Space");
+            World.Run("key Space", "wait 0.05");
             Assert.True(body.Rig.linearVelocity.y < vy);
 
             World.Run("key F6", "wait 0.2");
@@ -106,11 +103,18 @@ namespace FishVsHunters.Tests
             var bob = World.Player("Bob");
             World.Run("key LeftCtrl 0.4", "wait 1");
             Assert.True(body.Rig.linearVelocity.magnitude < 1f);
-            World.Run("key Q");
-            if (body.Rig.linearVelocity.z < 6f) World.Run("key Q");
-            Assert.True(body.Rig.linearVelocity.z > 6f);
-            World.Run("wait 1", "key Q", "key Q");
-            Assert.True(body.Rig.linearVelocity.magnitude < 1f);
+            var start = body.transform.position;
+            // A cycle of 395 frames puts each press on another of the six frame phases of 60 fps
+            // against 50 physics steps a second.
+            for (int phase = 0; phase < 6; phase++)
+            {
+                World.Run("key Q", "wait 0.05");
+                Assert.True(body.Rig.linearVelocity.z > 3f, "phase " + phase);
+                World.Run("wait 1", "key Q", "wait 0.05");
+                Assert.True(body.Rig.linearVelocity.magnitude < 1f);
+                World.Run("wait 5.45");
+            }
+            body.transform.position = start;
 
             World.Run("move Bob 0 -0.5 -30", "key E", "wait 0.1");
             Assert.Contains("СОНАР", World.Hud());

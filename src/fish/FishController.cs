@@ -53,6 +53,8 @@ namespace FishVsHunters.fish
         private float _nextSonarTime;
         private float _nextWaveInputTime;
         private bool _airHopUsed;
+        private bool _hopPressed;
+        private bool _dashPressed;
         private float _sonarLinesUntil;
         private List<string> _sonarLines;
         private float _nextBleedTickTime;
@@ -339,10 +341,7 @@ namespace FishVsHunters.fish
                 // hop.
                 _rig.linearVelocity = new Vector3(blendedAir.x, currVel.y, blendedAir.z);
                 // One air hop per air phase on Space.
-                var kbAir = Keyboard.current;
-                // wasPressedThisFrame is read inside FixedUpdate, so a press can be missed or seen
-                // twice depending on how physics ticks line up with frames.
-                if (!_airHopUsed && kbAir != null && kbAir.spaceKey.wasPressedThisFrame)
+                if (!_airHopUsed && _hopPressed)
                 {
                     _rig.linearVelocity += Vector3.up * Config.AirHopForce.Value;
                     _airHopUsed = true;
@@ -355,6 +354,8 @@ namespace FishVsHunters.fish
             _rig.MoveRotation(Quaternion.RotateTowards(_rig.rotation, yawRot, stats.TurnSpeedDegPerSec * 1.35f * Time.fixedDeltaTime));
 
             if (inWater) HandleDash(wishDir, yawRot, stats);
+            // Presses noted in Update are used once, by the first physics step after them.
+            _hopPressed = _dashPressed = false;
         }
 
         private void Update()
@@ -376,6 +377,8 @@ namespace FishVsHunters.fish
 
             var stats = Stats;
             var kbWave = Keyboard.current;
+            if (kbWave != null && kbWave.spaceKey.wasPressedThisFrame) _hopPressed = true;
+            if (kbWave != null && kbWave.qKey.wasPressedThisFrame) _dashPressed = true;
             // Tidal Wave: R, Primal path only.
             if (_path == EvolutionPath.Primal
                 && StackOf(MutationId.TidalWave) > 0
@@ -546,10 +549,7 @@ namespace FishVsHunters.fish
         private void HandleDash(Vector3 wishDir, Quaternion yawRot, CalculatedFishStats stats)
         {
             if (!stats.DashUnlocked) return;
-            var kb = Keyboard.current;
-            if (kb == null || Time.time < _nextDashTime) return;
-            bool pressed = kb.qKey.wasPressedThisFrame;
-            if (!pressed) return;
+            if (!_dashPressed || Time.time < _nextDashTime) return;
 
             // With almost no input, the dash goes along the camera yaw instead of a near-zero
             // vector.
