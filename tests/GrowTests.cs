@@ -153,6 +153,7 @@ namespace FishVsHunters.Tests
                 Assert.Equal(prey + 1, runtime.AlivePrey.Count);
                 var fishAt = World.Body("Host").transform.position;
                 World.Player("Bob").transform.position = fishAt + new Vector3(0.5f, 0f, 0f);
+                World.Player("Host").transform.position = fishAt;
                 World.Run("wait 0.02");
                 Assert.Contains("nearest hunter: Bob hp=100/100", World.Run("key PageDown", "wait 0.05"));
                 Assert.Contains("BITE -> Bob", World.Run("key End", "wait 0.05"));

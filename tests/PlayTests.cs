@@ -91,7 +91,7 @@ namespace FishVsHunters.Tests
         [Fact]
         public void Job8_DashSonarBleedAndBloodScent()
         {
-            World.Fresh("join Bob", "key F6", "wait 0.3");
+            World.Fresh("join Bob", "join Eve", "hurt Eve 60", "send Eve become", "key F6", "wait 0.3");
             var previous = Config.DebugSpeedBuildKey.Value;
             Config.DebugSpeedBuildKey.Value = UnityEngine.InputSystem.Key.K;
             try
@@ -116,9 +116,11 @@ namespace FishVsHunters.Tests
             }
             body.transform.position = start;
 
+            World.Player("Eve").transform.position = body.transform.position + new Vector3(3f, 0f, 0f);
             World.Run("move Bob 0 -0.5 -30", "key E", "wait 0.1");
             Assert.Contains("СОНАР", World.Hud());
             Assert.Matches("Bob: 1[01]м", World.Hud());
+            Assert.DoesNotContain("Eve", World.Hud());
 
             bob.transform.position = body.transform.position + new Vector3(1f, -0.5f, 0f);
             World.Run("wait 0.05", "click");
@@ -132,6 +134,8 @@ namespace FishVsHunters.Tests
             net.NetHub.SendPrivateState(runtime);
             World.Run("hurt Bob 20", "wait 1.1");
             Assert.Contains("КРОВАВЫЙ НЮХ", World.Hud());
+            Assert.Contains("Bob: ", World.Hud());
+            Assert.DoesNotContain("Eve", World.Hud());
         }
 
         [Fact]

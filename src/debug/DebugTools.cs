@@ -66,7 +66,7 @@ internal static class DebugTools
         var bestSq = float.MaxValue;
         foreach (var p in PlayerManager.AlivePlayers)
         {
-            if (p == null) continue;
+            if (p == null || MatchController.IsHumanHidden(p)) continue;
             var sq = (p.Transform.position - from).sqrMagnitude;
             // Distances are compared squared, so the range is squared too.
             if (sq < bestSq && sq <= range * range) { bestSq = sq; best = p; }

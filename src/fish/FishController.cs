@@ -411,7 +411,7 @@ namespace FishVsHunters.fish
             List<string> lines = null;
             foreach (var p in PlayerManager.AlivePlayers)
             {
-                if (p == null || p == _humanPlayer) continue;
+                if (p == null || p == _humanPlayer || MatchController.IsHumanHidden(p)) continue;
                 int hp = p.Vitals.Health;
                 // Health is compared directly to a percent threshold, so this assumes hunter
                 // health is on a 0-100 scale.
@@ -485,7 +485,7 @@ namespace FishVsHunters.fish
             _sonarLines = new List<string>();
             foreach (var player in PlayerManager.AlivePlayers)
             {
-                if (player == null || player == _humanPlayer) continue;
+                if (player == null || player == _humanPlayer || MatchController.IsHumanHidden(player)) continue;
                 float dist = Vector3.Distance(player.Transform.position, transform.position);
                 _sonarLines.Add(string.Format("{0}: {1:0}м", player.SteamName, dist));
             }
