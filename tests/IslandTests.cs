@@ -52,16 +52,22 @@ namespace FishVsHunters.Tests
                 var world = "drive-" + skin + System.Guid.NewGuid().ToString("N");
                 ProgressStore.Write(ProgressStore.PathFor(Path.Combine(Paths.ConfigPath, "FishVsHunters", "saves"), world, true), new SavedMatch
                 {
-                    Fish = new List<SavedFish> { new SavedFish { Id = "76561198000000001", Skin = skin, Level = 80, Path = path, Hp = 9999, X = 0f, Y = -10f, Z = 60f } },
+                    Fish = new List<SavedFish>
+                    {
+                        new SavedFish { Id = "76561198000000001", Skin = skin, Level = 80, Path = path, Hp = 9999, X = 0f, Y = -10f, Z = 60f },
+                        new SavedFish { Id = "76561198000000101", Skin = skin, Level = 80, Path = path, Hp = 9999, X = -20f, Y = -10f, Z = 60f },
+                    },
                 });
-                World.Run("host " + world, "wait 0.5");
+                World.Run("host " + world, "wait 0.5", "join Bob", "wait 0.5");
                 var body = World.Body("Host");
+                var remote = World.Body("Bob");
                 Assert.Equal(skin, World.Runtime("Host").SkinId);
                 World.Run($"spawn {body.SpawnableId} 20 -10 60");
-                var other = Object.FindObjectsByType<Creature>().Single(c => c.SpawnableId == body.SpawnableId && c != body);
-                var (a, b) = (body.transform.position, other.transform.position);
+                var other = Object.FindObjectsByType<Creature>().Single(c => c.SpawnableId == body.SpawnableId && c.Owner == null);
+                var (a, b, r) = (body.transform.position, other.transform.position, remote.transform.position);
                 World.Run("wait 1");
                 Assert.True(Vector3.Distance(a, body.transform.position) < 0.01f, skin);
+                Assert.True(Vector3.Distance(r, remote.transform.position) < 0.01f, skin);
                 Assert.True(Vector3.Distance(b, other.transform.position) > 0.5f, skin);
                 if (body.GetComponentsInChildren<CrabLegs>(false).FirstOrDefault() is { } legs)
                 {

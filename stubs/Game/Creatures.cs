@@ -100,7 +100,7 @@ public class Creature : Item
         if (IsDead) Debug.Log($"[Game] {DisplayName} (#{ObjectId}) died.");
     }
 
-    /// <summary>On the server a living creature moves on its own and dies out of water.</summary>
+    /// <summary>On the server a living creature dies out of water; where it is simulated it moves on its own.</summary>
     protected virtual void Update()
     {
         if (!IsServerInitialized || IsDead || IsInInventory || SyncedHolder != null) return;
@@ -111,8 +111,11 @@ public class Creature : Item
             if (_outOfWater >= 3f) { Debug.Log($"[Game] {DisplayName} (#{ObjectId}) is out of water."); ServerChangeHp(_hp.Value); }
         }
         else _outOfWater = 0f;
-        if (!IsDead) UpdateMovement();
+        if (!IsDead && SimulatedHere) UpdateMovement();
     }
+
+    /// <summary>The game's own movement runs where the body is simulated: its synced simulator, else the server.</summary>
+    protected bool SimulatedHere => RigidbodySync.SyncedSimulator != null ? RigidbodySync.IsSimulatedLocal : IsServerInitialized;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected virtual void UpdateMovement() { }
@@ -151,7 +154,7 @@ public class BowheadWhale : Fish
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void FixedUpdate()
     {
-        if (!IsServerInitialized || IsDead) return;
+        if (!SimulatedHere || IsDead) return;
         if (transform.position.y < WaterManager.GetWaterHeight(transform.position) - 3f)
             transform.position += new Vector3(0f, 1f * Time.fixedDeltaTime, 0f);
     }
