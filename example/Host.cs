@@ -91,7 +91,10 @@ namespace FishVsHunters.Example
                     target.transform.position = V(a, 2);
                     if (target.GetComponent<Rigidbody>() is { } rb) rb.linearVelocity = Vector3.zero;
                     break;
-                case "hurt": Player(a[1]).Vitals.TakeDamage(int.Parse(a[2]), Vector3.zero); break;
+                case "hurt":
+                    if (int.TryParse(a[1], out int objectId)) HitCreature(objectId, int.Parse(a[2]));
+                    else Player(a[1]).Vitals.TakeDamage(int.Parse(a[2]), Vector3.zero);
+                    break;
                 case "respawn":
                     var dead = Player(a[1]);
                     if (dead == global::Player.LocalPlayer) dead.Dying.LocalRespawn();
@@ -156,6 +159,16 @@ namespace FishVsHunters.Example
                 return f.Name + "=" + v;
             });
             return message.GetType().Name + " " + string.Join(" ", fields);
+        }
+
+        /// <summary>A hunter's weapon: the game's own hit on the server.</summary>
+        private void HitCreature(int objectId, int damage)
+        {
+            var creature = UnityEngine.Object.FindObjectsByType<Creature>().FirstOrDefault(c => c.IsServerInitialized && c.ObjectId == objectId)
+                ?? throw new ArgumentException("no creature #" + objectId);
+            int before = creature._hp.Value;
+            Server.Instance.HitCreature(creature, null, damage, creature.transform.position, Vector3.zero);
+            _out.WriteLine($"  hit {creature.name} #{objectId}: hp {before} -> {creature._hp.Value}/{creature.MaxHp}");
         }
 
         private void Pickup(Player player, string id)

@@ -26,8 +26,7 @@ namespace FishVsHunters.Tests
             Assert.InRange(WaterManager.GetWaterHeight(newest) - newest.y, 0.7f, 6.3f);
 
             var old = runtime.AlivePrey[0];
-            old.ServerChangeHp(old.MaxHp);
-            World.Run("wait 0.05");
+            World.Run($"hurt {old.ObjectId} {old.MaxHp}", "wait 0.05");
             Assert.True(old == null);
 
             var caught = runtime.AlivePrey[0];
@@ -94,8 +93,7 @@ namespace FishVsHunters.Tests
             Assert.Contains("Без побед", World.Hud());
             using (World.DebugTools()) World.Run("key F7", "wait 0.1");
             var dead = World.Body("Host");
-            dead.ServerChangeHp(1000);
-            World.Run("hurt Bob 100", "move Bob 9 1 9", "wait 2.8");
+            World.Run($"hurt {dead.ObjectId} 1000", "hurt Bob 100", "move Bob 9 1 9", "wait 2.8");
             Assert.True(World.Player("Bob").Dying.IsDead);
             World.Run("wait 0.6");
             Assert.False(World.Player("Bob").Dying.IsDead);
@@ -120,6 +118,8 @@ namespace FishVsHunters.Tests
 
             World.Run("hurt Bob 100", "wait 0.5", "drop Bob", "wait 0.5", "rejoin Bob", "wait 0.3");
             Assert.True(World.Player("Bob").Dying.IsDead);
+            World.Run($"hurt {World.Body("Cy").ObjectId} 1000", "wait 3");
+            Assert.Contains("ОХОТНИКИ ПОБЕДИЛИ!", World.Hud());
         }
 
         [Fact]

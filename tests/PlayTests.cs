@@ -179,7 +179,7 @@ namespace FishVsHunters.Tests
             var runtime = World.Runtime("Host");
             Assert.Equal(15f, runtime.Stats.ArmorPercent);
             int hp = body._hp.Value;
-            using (World.DebugTools()) World.Run("key F12", "wait 0.05");
+            World.Run($"hurt {body.ObjectId} 25");
             Assert.Equal(hp - 21, body._hp.Value);
             body.ServerChangeHp(1);
             Assert.Equal(hp - 22, body._hp.Value);
