@@ -91,7 +91,7 @@ namespace FishVsHunters.Tests
             World.Run("pickup Host none", "wait 0.05");
             Assert.Contains("BITE", World.Run("click", "wait 0.1"));
         }
-    
+
         [Fact]
         public void Job13_TheFishHudShowsStatsBannerCardsAndTarget()
         {

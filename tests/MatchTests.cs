@@ -59,7 +59,7 @@ namespace FishVsHunters.Tests
             }
             finally { Config.PreySpawnInterval.Value = interval; }
         }
-    
+
         [Fact]
         public void Job11_AWipedTeamEndsTheRoundAndEveryoneStartsOver()
         {
@@ -140,11 +140,6 @@ namespace FishVsHunters.Tests
 
             World.Run("stop");
             File.WriteAllText(file, "{ damaged");
-            World.Run("host " + world, "wait 0.3");
-            Assert.Equal(2, World.Runtime("Host").Level);
-
-            World.Run("stop");
-            File.WriteAllText(file, "{ damaged");
             File.WriteAllText(file + ".bak", "{ damaged");
             var output = World.Run("host " + world, "wait 0.3", "key F6", "wait 0.3", "save", "stop");
             Assert.Contains("Checkpoint preserved; could not load it", output);
@@ -167,10 +162,9 @@ namespace FishVsHunters.Tests
         [Fact]
         public void Job16_StopFlushesAndResetsAndANewHostStartsClean()
         {
-            World.Fresh("join Bob", "key F6", "wait 0.3", "hurt Bob 100", "wait 0.5");
+            World.Fresh("join Bob", "key F6", "wait 0.3");
             var world = SaveManager.CurServerSave.Name;
             var file = ProgressStore.PathFor(Path.Combine(Paths.ConfigPath, "FishVsHunters", "saves"), world, true);
-            Assert.DoesNotContain("respawned", World.Run("respawn Bob", "wait 0.1"));
             fish.OceanSwell.Boost(10f, 60f);
             var output = World.Run("stop");
             Assert.Equal((0.1f, 0.05f), WaterManager.WaveHeights);

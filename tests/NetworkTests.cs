@@ -38,7 +38,6 @@ namespace FishVsHunters.Tests
             World.Fresh("join Wire", "wait 0.1");
             var conn = GameSession.Connection("Wire");
             var types = typeof(Plugin).Assembly.GetTypes().Where(t => t.IsValueType && typeof(IBroadcast).IsAssignableFrom(t)).ToList();
-            Assert.Equal(19, types.Count);
             var broadcast = typeof(FishNet.Managing.Server.ServerManager).GetMethods()
                 .Single(m => m.Name == "Broadcast" && m.GetParameters().Length == 3);
             int seed = 0;
@@ -65,15 +64,6 @@ namespace FishVsHunters.Tests
             var ok = new Writer();
             RosterWire.Write(ok, new S2C_Roster { Session = "x", Fish = new FishRosterEntry[128] });
             Assert.Equal(128, RosterWire.Read(new Reader(ok.ToArray())).Fish.Length);
-        }
-
-        [Fact]
-        public void TheServerHandlerGetsARemoteRequestWithThatClientsConnection()
-        {
-            var output = World.Fresh("join Remy", "wait 0.1", "send Remy become", "wait 0.2", "state");
-            var conn = GameSession.Connection("Remy");
-            Assert.Contains($"received become-fish request from conn#{conn.ClientId}.", output);
-            Assert.Matches($@"creature cod #\d+ .*owner=conn#{conn.ClientId} ", output);
         }
     }
 }

@@ -50,7 +50,7 @@ namespace FishVsHunters.Tests
             World.Run("key F6", "wait 0.2");
             Assert.True(host.Camera.enabled);
         }
-    
+
         [Fact]
         public void Job4_BiteHurtsAHunterInReachAndEatsPrey()
         {
@@ -87,7 +87,7 @@ namespace FishVsHunters.Tests
             Assert.Contains("HIT -> Bob (-12hp) [KILL]", World.Run("click", "wait 0.1"));
             Assert.Equal(32 + 12 + Config.XpFromHunterKill.Value, runtime.Xp);
         }
-    
+
         [Fact]
         public void Job8_DashSonarBleedAndBloodScent()
         {
@@ -169,7 +169,7 @@ namespace FishVsHunters.Tests
             Assert.True(Vector3.Distance(boat.position, boatStart) > 1f);
             Assert.Equal((0.1f, 0.05f), WaterManager.WaveHeights);
         }
-    
+
         [Fact]
         public void Job9_ArmorRegenerationHungerAndTheHiddenHuman()
         {

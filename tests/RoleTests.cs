@@ -22,6 +22,7 @@ namespace FishVsHunters.Tests
             Assert.NotNull(body.GetComponent<FishCamera>());
             Assert.False(host.Movement.enabled);
             Assert.True(host.Rigidbody.isKinematic);
+            Assert.True(host.BlockInputs);
             Assert.All(host.GetComponentsInChildren<UnityEngine.Renderer>(true), r => Assert.False(r.enabled));
             Assert.Contains("conn#0 is now a fish (1/2)", output);
 

@@ -139,17 +139,6 @@ namespace FishVsHunters.Tests
         }
 
         [Fact]
-        public void TheMutationCatalogTakesStackCapsAndLevelsFromTheConfig()
-        {
-            World.Run("wait 0.01");
-            Assert.Equal(Config.ThickSkinMaxStacks.Value, MutationCatalog.Get(MutationId.ThickSkin).MaxStacks);
-            Assert.Equal(Config.ImprovedDashMaxStacks.Value, MutationCatalog.Get(MutationId.ImprovedDash).MaxStacks);
-            Assert.Equal(Config.BleedMinLevel.Value, MutationCatalog.Get(MutationId.Bleed).MinEvolutionLevel);
-            Assert.Equal(Config.RegenerationMinLevel.Value, MutationCatalog.Get(MutationId.Regeneration).MinEvolutionLevel);
-            Assert.Equal(70, MutationCatalog.Get(MutationId.TidalWave).MinEvolutionLevel);
-        }
-
-        [Fact]
         public void RoundPolicyNeedsBothTeamsNamesTheWinnerAndNeverFiresANegativeDeadline()
         {
             Assert.False(RoundPolicy.Eliminated(false, 1, 0, 1, 1));

@@ -35,7 +35,7 @@ namespace FishNet.Broadcast
 namespace FishNet.Transporting
 {
     public enum Channel { Reliable, Unreliable }
-    public enum LocalConnectionState { Stopped, Starting, Started, Stopping }
+    public enum LocalConnectionState { Stopped, Starting, Started }
 
     public struct ClientConnectionStateArgs
     {
@@ -139,10 +139,8 @@ namespace FishNet.Managing
 
         public void StopHost()
         {
-            ClientManager.RaiseState(LocalConnectionState.Stopping);
             ClientManager.Started = false;
             ServerManager.Started = false;
-            ClientManager.RaiseState(LocalConnectionState.Stopped);
             foreach (var c in ServerManager.Clients) c.IsActive = false;
             _queue.Clear();
             Destroy(gameObject);

@@ -35,10 +35,7 @@ namespace UnityEngine.InputSystem
         }
     }
 
-    public class KeyControl : ButtonControl
-    {
-        public Key keyCode { get; internal set; }
-    }
+    public class KeyControl : ButtonControl { }
 
     public class Keyboard
     {
@@ -47,7 +44,7 @@ namespace UnityEngine.InputSystem
         private Keyboard()
         {
             foreach (Key k in Enum.GetValues(typeof(Key)))
-                if (k != Key.None) _keys[k] = new KeyControl { keyCode = k };
+                if (k != Key.None) _keys[k] = new KeyControl();
         }
 
         public static Keyboard current { get; } = new Keyboard();

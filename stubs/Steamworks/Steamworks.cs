@@ -6,8 +6,7 @@ namespace Steamworks
 {
     public struct CSteamID
     {
-        public ulong m_SteamID;
-        public CSteamID(ulong id) { m_SteamID = id; }
+        public CSteamID(ulong id) { }
     }
 
     public static class SteamMatchmaking

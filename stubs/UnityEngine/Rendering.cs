@@ -38,10 +38,8 @@ namespace UnityEngine
 
     public class Texture2D : Object
     {
-        private readonly Color[] _pixels;
-        private readonly int _width;
-        public Texture2D(int width, int height) { _width = width; _pixels = new Color[width * height]; }
-        public void SetPixel(int x, int y, Color color) => _pixels[y * _width + x] = color;
+        public Texture2D(int width, int height) { }
+        public void SetPixel(int x, int y, Color color) { }
         public void Apply() { }
     }
 
@@ -93,7 +91,6 @@ namespace UnityEngine
         public string Kind;
         public Rect Rect;
         public string Text;
-        public override string ToString() => $"{Kind} {Rect}: {Text}";
     }
 
     public static class GUI
