@@ -60,7 +60,7 @@ namespace FishNet.Connection
         public List<object> ReadInbox() =>
             inbox.Select(m => typeof(GenericReader<>).MakeGenericType(m.Type).GetMethod("Deserialize").Invoke(null, new object[] { m.Data })).ToList();
 
-        /// <summary>This remote client sends a client broadcast to the server.</summary>
+        /// <summary>This connection's client sends a client broadcast to the server.</summary>
         public void SendToServer<T>(T message) where T : struct, IBroadcast
         {
             var data = GenericWriter<T>.Serialize(message);
@@ -281,12 +281,7 @@ namespace FishNet.Managing.Client
             _handlers.TryGetValue(typeof(T), out var list) ? list : _handlers[typeof(T)] = new List<Delegate>();
 
         /// <summary>Sends a client broadcast to the server, which sees this client's connection.</summary>
-        public void Broadcast<T>(T message) where T : struct, IBroadcast
-        {
-            var data = GenericWriter<T>.Serialize(message);
-            var conn = Connection;
-            NetworkManager.Instance.Enqueue(() => NetworkManager.Instance.ServerManager.Receive<T>(conn, data));
-        }
+        public void Broadcast<T>(T message) where T : struct, IBroadcast => Connection.SendToServer(message);
 
         internal void Receive<T>(byte[] data) where T : struct, IBroadcast
         {

@@ -179,7 +179,7 @@ public class PlayerDying : MonoBehaviour
     }
 }
 
-public class PlayerMovement : Behaviour
+public class PlayerMovement : MonoBehaviour
 {
     /// <summary>The local human walks with WASD unless its inputs are blocked.</summary>
     private void Update()
@@ -207,7 +207,7 @@ public class PlayerUnderwater : MonoBehaviour
     public void SetSoundsPlaying(bool shouldPlay) => SoundsPlaying = shouldPlay;
 }
 
-public class PlayerCamera : Behaviour
+public class PlayerCamera : MonoBehaviour
 {
     public UnityEngine.Camera Cam { get; internal set; }
 
