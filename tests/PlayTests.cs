@@ -92,29 +92,30 @@ namespace FishVsHunters.Tests
         public void Job8_DashSonarBleedAndBloodScent()
         {
             World.Fresh("join Bob", "join Eve", "hurt Eve 60", "send Eve become", "key F6", "wait 0.3");
-            var previous = Config.DebugSpeedBuildKey.Value;
+            var previous = (Config.DebugSpeedBuildKey.Value, Config.DashCooldown.Value);
             Config.DebugSpeedBuildKey.Value = UnityEngine.InputSystem.Key.K;
+            Config.DashCooldown.Value = 2f;
+            var body = World.Body("Host");
+            var bob = World.Player("Bob");
             try
             {
                 using (World.DebugTools()) World.Run("key K", "wait 0.1");
-            }
-            finally { Config.DebugSpeedBuildKey.Value = previous; }
-            var body = World.Body("Host");
-            var bob = World.Player("Bob");
-            World.Run("key LeftCtrl 0.4", "wait 1");
-            Assert.True(body.Rig.linearVelocity.magnitude < 1f);
-            var start = body.transform.position;
-            // A cycle of 395 frames puts each press on another of the six frame phases of 60 fps
-            // against 50 physics steps a second.
-            for (int phase = 0; phase < 6; phase++)
-            {
-                World.Run("key Q", "wait 0.05");
-                Assert.True(body.Rig.linearVelocity.z > 3f, "phase " + phase);
-                World.Run("wait 1", "key Q", "wait 0.05");
+                World.Run("key LeftCtrl 0.4", "wait 1");
                 Assert.True(body.Rig.linearVelocity.magnitude < 1f);
-                World.Run("wait 5.45");
+                var start = body.transform.position;
+                // A cycle of 131 frames puts each press on another of the six frame phases of 60 fps
+                // against 50 physics steps a second.
+                for (int phase = 0; phase < 6; phase++)
+                {
+                    World.Run("key Q", "wait 0.05");
+                    Assert.True(body.Rig.linearVelocity.z > 3f, "phase " + phase);
+                    World.Run("wait 1", "key Q", "wait 0.05");
+                    Assert.True(body.Rig.linearVelocity.magnitude < 1f);
+                    World.Run("wait 1.05");
+                }
+                body.transform.position = start;
             }
-            body.transform.position = start;
+            finally { (Config.DebugSpeedBuildKey.Value, Config.DashCooldown.Value) = previous; }
 
             World.Player("Eve").transform.position = body.transform.position + new Vector3(3f, 0f, 0f);
             World.Run("move Bob 0 -0.5 -30", "key E", "wait 0.1");
