@@ -120,6 +120,7 @@ namespace FishVsHunters.Tests
             World.Player("Eve").transform.position = body.transform.position + new Vector3(3f, 0f, 0f);
             World.Run("move Bob 0 -0.5 -30", "key E", "wait 0.1");
             Assert.Contains("СОНАР", World.Hud());
+            BelowStats("СОНАР");
             Assert.Matches("Bob: 1[01]м", World.Hud());
             Assert.DoesNotContain("Eve", World.Hud());
 
@@ -135,8 +136,16 @@ namespace FishVsHunters.Tests
             net.NetHub.SendPrivateState(runtime);
             World.Run("hurt Bob 20", "wait 1.1");
             Assert.Contains("КРОВАВЫЙ НЮХ", World.Hud());
+            BelowStats("КРОВАВЫЙ НЮХ");
             Assert.Contains("Bob: ", World.Hud());
             Assert.DoesNotContain("Eve", World.Hud());
+
+            // A side panel starts below the last line of the stats panel, which sonar and dash lengthen.
+            static void BelowStats(string title)
+            {
+                var frame = GUI.LastFrame;
+                Assert.True(frame.Single(c => c.Text == title).Rect.y > frame.Where(c => c.Rect.x == 32).Max(c => c.Rect.y + c.Rect.height), title);
+            }
         }
 
         [Fact]

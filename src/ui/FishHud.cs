@@ -15,6 +15,8 @@ namespace FishVsHunters.ui
 
         private float _evolutionBannerUntil;
         private int _evolutionBannerLevel;
+        // The side panels start 10 px below the stats panel, whose height grows with the skills.
+        private float _sidePanelTop;
 
         private GUIStyle? _panelStyle;
         private GUIStyle? _titleStyle;
@@ -141,6 +143,7 @@ namespace FishVsHunters.ui
             float height = 24 * lineCount + 16;
             var panel = new Rect(20, 20, 290, height);
             GUI.Box(panel, GUIContent.none, _panelStyle);
+            _sidePanelTop = panel.y + height + 10;
 
             float ly = 28;
             void Line(string text, GUIStyle? style = null)
@@ -359,16 +362,16 @@ namespace FishVsHunters.ui
         {
             var lines = _controller.SonarLines;
             if (lines == null || lines.Count == 0) return;
-            DrawSidePanel("СОНАР", lines, 210);
+            DrawSidePanel("СОНАР", lines, _sidePanelTop);
         }
 
         private void DrawBloodScent()
         {
             var lines = _controller.BloodScentLines;
             if (lines == null || lines.Count == 0) return;
-            // The blood scent panel moves below the sonar panel when sonar lines are visible, and
-            // takes sonar's slot at 210 px when they are not.
-            float yOffset = (_controller.SonarLines != null && _controller.SonarLines.Count > 0) ? 340 : 210;
+            // The blood scent panel moves 130 px down, below the sonar panel, when sonar lines are
+            // visible, and takes sonar's slot when they are not.
+            float yOffset = (_controller.SonarLines != null && _controller.SonarLines.Count > 0) ? _sidePanelTop + 130 : _sidePanelTop;
             DrawSidePanel("КРОВАВЫЙ НЮХ", lines, yOffset);
         }
 
