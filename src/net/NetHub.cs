@@ -406,7 +406,8 @@ namespace FishVsHunters.net
         }
         private static void PlayBiteVisual(Creature body, S2C_BiteVisual msg)
         {
-            var v = body.GetComponent<fish.FishBiteVisual>() ?? body.gameObject.AddComponent<fish.FishBiteVisual>();
+            var v = body.GetComponent<fish.FishBiteVisual>();
+            if (v == null) v = body.gameObject.AddComponent<fish.FishBiteVisual>();
             v.Play();
         }
 
