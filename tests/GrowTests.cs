@@ -157,12 +157,7 @@ namespace FishVsHunters.Tests
                 World.Run("wait 0.02");
                 Assert.Contains("nearest hunter: Bob hp=100/100", World.Run("key PageDown", "wait 0.05"));
                 Assert.Contains("BITE -> Bob", World.Run("key End", "wait 0.05"));
-                var previous = Config.DebugSpeedBuildKey.Value;
-                World.Run("key F2", "wait 0.1");
-                Assert.Equal(0, runtime.StackOf(MutationId.Dash));
-                Config.DebugSpeedBuildKey.Value = UnityEngine.InputSystem.Key.K;
-                World.Run("key K", "wait 0.1");
-                Config.DebugSpeedBuildKey.Value = previous;
+                World.Run("key Pause", "wait 0.1");
                 Assert.Equal(1, runtime.StackOf(MutationId.Dash));
             }
         }

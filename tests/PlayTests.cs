@@ -92,14 +92,13 @@ namespace FishVsHunters.Tests
         public void Job8_DashSonarBleedAndBloodScent()
         {
             World.Fresh("join Bob", "join Eve", "hurt Eve 60", "send Eve become", "key F6", "wait 0.3");
-            var previous = (Config.DebugSpeedBuildKey.Value, Config.DashCooldown.Value);
-            Config.DebugSpeedBuildKey.Value = UnityEngine.InputSystem.Key.K;
+            var previous = Config.DashCooldown.Value;
             Config.DashCooldown.Value = 2f;
             var body = World.Body("Host");
             var bob = World.Player("Bob");
             try
             {
-                using (World.DebugTools()) World.Run("key K", "wait 0.1");
+                using (World.DebugTools()) World.Run("key Pause", "wait 0.1");
                 World.Run("key LeftCtrl 0.4", "wait 1");
                 Assert.True(body.Rig.linearVelocity.magnitude < 1f);
                 var start = body.transform.position;
@@ -115,7 +114,7 @@ namespace FishVsHunters.Tests
                 }
                 body.transform.position = start;
             }
-            finally { (Config.DebugSpeedBuildKey.Value, Config.DashCooldown.Value) = previous; }
+            finally { Config.DashCooldown.Value = previous; }
 
             World.Player("Eve").transform.position = body.transform.position + new Vector3(3f, 0f, 0f);
             World.Run("move Bob 0 -0.5 -30", "key E", "wait 0.1");

@@ -325,7 +325,7 @@ internal static class Config
 
         // Every key below is read from each player's own config when this is on, not only the
         // host's. Leave it off for real matches.
-        DebugToolsEnabled = cfg.Bind("Debug", "ToolsEnabled", false, "Master switch for every debug hotkey below (F1-F12, Delete/Home/Insert/PageUp/PageDown/End). These run identically for EVERY connected player, not just the host, and several of them (instant level set, force evolve, force PRIMAL/INTELLIGENCE path) silently swap the fish body/camera - an accidental press during a normal match reads as \"camera got taken away for no reason\". Off by default for real sessions; a host can still flip it on in the config for build testing.");
+        DebugToolsEnabled = cfg.Bind("Debug", "ToolsEnabled", false, "Master switch for every debug hotkey below (F1-F12, Delete/Home/Insert/PageUp/PageDown/End/Pause). These run identically for EVERY connected player, not just the host, and several of them (instant level set, force evolve, force PRIMAL/INTELLIGENCE path) silently swap the fish body/camera - an accidental press during a normal match reads as \"camera got taken away for no reason\". Off by default for real sessions; a host can still flip it on in the config for build testing.");
         BecomeFishKey = cfg.Bind("Debug", "BecomeFishKey", Key.F6, "Any player: request to become/stop being a fish (host validates).");
         DebugGiveXp100Key = cfg.Bind("Debug", "GiveXp100Key", Key.F7, "Advance directly to the next evolution level/growth step without grinding XP.");
         DebugGiveXp500Key = cfg.Bind("Debug", "GiveXp500Key", Key.F8, "+500 XP.");
@@ -345,7 +345,7 @@ internal static class Config
         DebugNearestHunterHpKey = cfg.Bind("Debug", "NearestHunterHpKey", Key.PageDown, "Log the nearest hunter's HP to console.");
         DebugTestBiteHunterKey = cfg.Bind("Debug", "TestBiteHunterKey", Key.End, "Force a bite check regardless of cooldown/aim, for quick damage testing.");
         DebugTankBuildKey = cfg.Bind("Debug", "TankBuildKey", Key.F1, "Instantly grants a Tank preset (ThickSkin+Armor+Growth+Ram) for build testing.");
-        DebugSpeedBuildKey = cfg.Bind("Debug", "SpeedBuildKey", Key.F2, "Instantly grants a Speed/Damage preset (FastFins+Dash+SharpTeeth+Bleed) for build testing.");
+        DebugSpeedBuildKey = cfg.Bind("Debug", "SpeedBuildKey", Key.Pause, "Instantly grants a Speed/Damage preset (FastFins+Dash+SharpTeeth+Bleed) for build testing.");
         DebugNearestRange = cfg.Bind("Debug", "NearestRange", 40f, "Search radius (m) for nearest-hunter/creature debug lookups.");
     }
 
