@@ -38,9 +38,10 @@ namespace FishVsHunters.match
         const float DisconnectGraceSeconds = 10f;
 
         /// <summary>
-        /// Delays any elimination check for 3 seconds and cancels a pending restart.
+        /// Delays any elimination check for 3 seconds and cancels a pending restart, withdrawing
+        /// the winner it announced.
         /// </summary>
-        internal static void Grace() { _graceUntil = Time.time + 3f; _restartAt = -1f; }
+        internal static void Grace() { _graceUntil = Time.time + 3f; if (_restartAt >= 0f) Winner = 0; _restartAt = -1f; }
 
         static readonly Dictionary<int, Player> Joined = new Dictionary<int, Player>();
         static readonly Dictionary<int, float> HunterRespawn = new Dictionary<int, float>();
