@@ -40,7 +40,7 @@ namespace FishVsHunters.match
         /// </summary>
         public static readonly IReadOnlyList<MutationDefinition> All = new[]
         {
-            new MutationDefinition { Id = MutationId.ThickSkin, DisplayName = "Толстая кожа", Category = MutationCategory.Survival, MaxStacks = 0, Describe = n => $"+{Config.ThickSkinHpPerStack.Value * n:0} макс. ХП (стак {n})" },
+            new MutationDefinition { Id = MutationId.ThickSkin, DisplayName = "Толстая кожа", Category = MutationCategory.Survival, Describe = n => $"+{Config.ThickSkinHpPerStack.Value * n:0} макс. ХП (стак {n})" },
             new MutationDefinition { Id = MutationId.Armor, DisplayName = "Броня", Category = MutationCategory.Survival, Describe = n => $"-{Mathf.Min(Config.ArmorPercentPerStack.Value * n, Config.ArmorCapPercent.Value):0}% входящего урона (стак {n})" },
             new MutationDefinition { Id = MutationId.Devourer, DisplayName = "Пожиратель", Category = MutationCategory.Survival, Describe = n => $"+{Config.DevourerHealPercentPerStack.Value * n:0}% макс. ХП при поедании рыбы (стак {n})" },
             new MutationDefinition { Id = MutationId.Regeneration, DisplayName = "Регенерация", Category = MutationCategory.Survival, Describe = n => $"+{Config.RegenerationHpPerTickPerStack.Value * n:0.#} ХП/сек вне боя (стак {n})" },

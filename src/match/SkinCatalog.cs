@@ -232,7 +232,7 @@ namespace FishVsHunters.match
                 MinLevel = 75, MaxLevel = 100,
                 BaseScaleAtMin = 1.8f, BaseScaleAtMax = 2.2f,
                 HpAtMin = 360, HpAtMax = 520,
-                BiteDamageAtMin = 220,  BiteDamageAtMax = 350,
+                BiteDamageAtMin = 170,  BiteDamageAtMax = 350,
                 SwimSpeedAtMin = 9.5f,   SwimSpeedAtMax = 10.5f,
                 ArmorAtMin = 16,         ArmorAtMax = 22,
                 BiteRangeAtMin = 3.6f,   BiteRangeAtMax = 4.2f,
