@@ -45,6 +45,12 @@ namespace FishVsHunters.ui
             {
                 _controller.OnLevelUp -= OnLevelUp;
             }
+            // The two background textures made in EnsureStyles belong to this HUD.
+            if (_panelStyle != null)
+            {
+                Destroy(_panelStyle.normal.background);
+                Destroy(_cardStyle!.normal.background);
+            }
         }
 
         private void OnLevelUp(int level)

@@ -165,7 +165,8 @@ namespace UnityEngine
                 return;
             }
             if (obj is Transform t) { DestroyNow(t.gameObject); return; }
-            var comp = (Component)obj;
+            // An asset such as a texture is only marked destroyed.
+            if (!(obj is Component comp)) { obj.destroyed = true; return; }
             if (!comp.gameObject.isPrefab && comp.gameObject.activeInHierarchy)
             {
                 if (comp is Behaviour b && b.enabled) Send(comp, "OnDisable");
