@@ -78,7 +78,7 @@ namespace FishVsHunters.match
         {
             // Levels outside 1 to 100 are clamped before the skin is evaluated, so
             // RegenerationMinLevel is also compared against the clamped level.
-            level = Mathf.Clamp(level, 1, 100);
+            level = Mathf.Clamp(level, 1, Config.MaxLevel);
             // With no skin, a fixed base band built from config values stands in for the skin's
             // curve.
             SkinBaseStats fallback = skin != null ? skin.Evaluate(level) : FallbackBand();

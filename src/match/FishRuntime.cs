@@ -43,13 +43,13 @@ namespace FishVsHunters.match
 		/// <summary>
 		/// Capped at 100 even if a skin allows more; with no skin the cap is 100.
 		/// </summary>
-		public int LevelCap => Mathf.Min(Skin != null ? Skin.MaxLevel : 100, 100);
+		public int LevelCap => Mathf.Min(Skin != null ? Skin.MaxLevel : Config.MaxLevel, Config.MaxLevel);
 		public int StackOf(MutationId id) => Stacks.TryGetValue(id, out var v) ? v : 0;
 		public CalculatedFishStats Stats => CalculatedFishStats.Compute(Skin, Level, Stacks);
 		/// <summary>
 		/// -1 signals max level, where no further XP threshold exists.
 		/// </summary>
-		public int ThresholdForNextLevel => Level < 100 ? Config.XpForLevel(Level + 1) : -1;
+		public int ThresholdForNextLevel => Level < Config.MaxLevel ? Config.XpForLevel(Level + 1) : -1;
 
 		// Evolution
 		public float LastDamageTime = -9999f;

@@ -248,7 +248,7 @@ namespace FishVsHunters.match
         private static void OfferGateChoiceIfDue(FishRuntime r)
         {
             var skin = r.Skin;
-            if (skin == null || !skin.HasNext || r.Level < skin.MaxLevel || r.Level >= 100) return;
+            if (skin == null || !skin.HasNext || r.Level < skin.MaxLevel || r.Level >= Config.MaxLevel) return;
             if (r.AwaitingSkinChoice || r.AwaitingPathChoice) return;
 
             if (r.Path == EvolutionPath.None && skin.MaxLevel >= Config.EvolutionPathChoiceLevel.Value)
@@ -643,7 +643,7 @@ namespace FishVsHunters.match
         public static void DebugForceEvolve()
         {
             var r = GetHostLocalFishRuntime();
-            if (r == null || r.Level >= 100) return;
+            if (r == null || r.Level >= Config.MaxLevel) return;
 
             if (r.Level >= r.LevelCap)
             {
@@ -667,7 +667,7 @@ namespace FishVsHunters.match
             var r = GetHostLocalFishRuntime();
             if (r == null) return;
 
-            target = Mathf.Clamp(target, 1, 100);
+            target = Mathf.Clamp(target, 1, Config.MaxLevel);
             int cap = r.LevelCap;
             if (target > cap)
             {
@@ -742,7 +742,7 @@ namespace FishVsHunters.match
             if (r == null) return "not a fish";
 
             var s = r.Stats;
-            return $"Path={r.Path} awaitPath={r.AwaitingPathChoice} Skin={r.SkinId}({r.Skin?.MinLevel}-{r.Skin?.MaxLevel}) Level={r.Level}/{r.LevelCap} awaitSkin={r.AwaitingSkinChoice} Xp={r.Xp}/{(r.Level < 100 ? Config.XpForLevel(r.Level + 1) : -1)} " +
+            return $"Path={r.Path} awaitPath={r.AwaitingPathChoice} Skin={r.SkinId}({r.Skin?.MinLevel}-{r.Skin?.MaxLevel}) Level={r.Level}/{r.LevelCap} awaitSkin={r.AwaitingSkinChoice} Xp={r.Xp}/{(r.Level < Config.MaxLevel ? Config.XpForLevel(r.Level + 1) : -1)} " +
                    $"MaxHp={s.MaxHp:0} Armor={s.ArmorPercent:0}% BiteDmg={s.BiteDamage:0} " +
                    $"BiteCd={s.BiteCooldown:0.00} Speed={s.SwimSpeed:0.0} Turn={s.TurnSpeedDegPerSec:0} Scale={s.Scale:0.00} MassX{s.MassMultiplier:0.00} " +
                    $"Dash={s.DashUnlocked}({s.DashCooldown:0.0}s) Sonar={s.SonarUnlocked}({s.SonarCooldown:0.0}s/{s.SonarDuration:0.0}s) Ram={s.RamUnlocked} " +

@@ -159,12 +159,12 @@ namespace FishVsHunters.ui
             }
 
             Line("РЫБА", _titleStyle);
-            Line($"Уровень: {_controller.Level} / 100");
+            Line($"Уровень: {_controller.Level} / {Config.MaxLevel}");
             Line($"Путь: {PathName(_controller.Path)}", _controller.AwaitingPathChoice ? _boldLineStyle : _lineStyle);
             Line($"Форма: {_controller.SkinDisplayName}", _controller.AwaitingSkinChoice ? _boldLineStyle : _lineStyle);
             // Max level takes priority over a pending skin choice. Only otherwise is progress
             // shown against the next threshold.
-            string xpLine = _controller.Level >= 100
+            string xpLine = _controller.Level >= Config.MaxLevel
                 ? $"Биомасса: {_controller.Xp} (МАКС)"
                 : _controller.AwaitingSkinChoice
                     ? $"Биомасса: {_controller.Xp}  (нужен выбор формы)"
