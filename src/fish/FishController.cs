@@ -727,7 +727,7 @@ namespace FishVsHunters.fish
                 int xp = Mathf.Clamp(Config.XpBase.Value + Mathf.RoundToInt(prey.DefaultWorth * Config.XpPerWorth.Value), Config.XpMin.Value, Config.XpMax.Value);
                 Debug.Log(string.Format("[FishVsHunters] EAT -> {0} (+{1} XP)", prey.GetName(), xp));
                 // The prey is destroyed locally on a lethal bite, based on HP read before the hit.
-                prey.DestroyItem((byte)DamageType.Electric, 255);
+                prey.DestroyItem((byte)DamageType.Electric, byte.MaxValue);
                 ReportXp(xp, true);
             }
         }

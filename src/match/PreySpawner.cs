@@ -148,7 +148,7 @@ namespace FishVsHunters.match
                     bool spawnedByMod = _spawnedAt.TryGetValue(creature, out float spawnedAt);
                     if (ShouldRemoveCorpse(spawnedByMod, false, creature.IsDead, now - spawnedAt))
                     {
-                        creature.DestroyItem(7, 255);
+                        creature.DestroyItem(7, byte.MaxValue);
                         _spawnedAt.Remove(creature);
                         r.AlivePrey.RemoveAt(i);
                     }

@@ -214,7 +214,7 @@ namespace FishVsHunters.match
         {
             PrepareRespawn(player.Owner.ClientId);
             InstanceFinder.ServerManager.Broadcast(new S2C_PrepareRespawn { OwnerId = player.Owner.ClientId });
-            if (player.Dying.DeadPlayer != null) player.Dying.DeadPlayer.DestroyItem(7, 255);
+            if (player.Dying.DeadPlayer != null) player.Dying.DeadPlayer.DestroyItem(7, byte.MaxValue);
             player.Vitals.ServerResetVitals();
             Server.Instance.TeleportPlayer(player, SpawnManager.PlayerSpawnPos, SpawnManager.PlayerSpawnRot);
         }

@@ -88,8 +88,8 @@ namespace FishVsHunters.patches
         [HarmonyPrefix, HarmonyPatch(typeof(IslandManager), nameof(IslandManager.ProcessRequest))]
         private static void RequestPrefix(byte islandId)
         {
-            // Island id 255 clears retention before the request is recorded.
-            if (islandId == 255) IslandRetention.Reset();
+            // Island id byte.MaxValue clears retention before the request is recorded.
+            if (islandId == byte.MaxValue) IslandRetention.Reset();
             IslandRetention.Request(islandId);
         }
 
