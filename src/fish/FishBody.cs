@@ -123,7 +123,7 @@ namespace FishVsHunters.fish
                     var cand = GameInfo.GetCreature(i);
                     // Keeps the last match unless a Donated-boss candidate appears, which stops
                     // the search at that candidate.
-                    if (!(wantWhale ? cand is BowheadWhale : (object)cand is Spidercrab)) continue;
+                    if (!(wantWhale ? cand is BowheadWhale : cand is Spidercrab)) continue;
                     bossPick = cand;
                     if (cand.BossType == BossType.Donated) break;
                 }

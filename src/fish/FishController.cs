@@ -235,7 +235,7 @@ namespace FishVsHunters.fish
 
         public void ApplyMutationOffer(S2C_MutationOffer msg)
         {
-            var o = new List<MutationId>((int)msg.Count);
+            var o = new List<MutationId>(msg.Count);
             if (msg.Count > 0) o.Add((MutationId)msg.Option0);
             if (msg.Count > 1) o.Add((MutationId)msg.Option1);
             if (msg.Count > 2) o.Add((MutationId)msg.Option2);
@@ -244,10 +244,10 @@ namespace FishVsHunters.fish
 
         public void ApplySkinOffer(S2C_SkinOffer msg)
         {
-            var o = new List<int>((int)msg.Count);
-            if (msg.Count > 0) o.Add((int)msg.Option0);
-            if (msg.Count > 1) o.Add((int)msg.Option1);
-            if (msg.Count > 2) o.Add((int)msg.Option2);
+            var o = new List<int>(msg.Count);
+            if (msg.Count > 0) o.Add(msg.Option0);
+            if (msg.Count > 1) o.Add(msg.Option1);
+            if (msg.Count > 2) o.Add(msg.Option2);
             _pendingSkinIndices = o.ToArray();
             _awaitingSkinChoice = true;
         }

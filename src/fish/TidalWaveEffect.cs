@@ -80,7 +80,7 @@ internal sealed class TidalWaveEffect : MonoBehaviour
         {
             // Splash effects are throttled to one burst about every 75 ms instead of every physics
             // step.
-            _vfxAt = Time.time + (0.075f);
+            _vfxAt = Time.time + 0.075f;
             var side = Vector3.Cross(Vector3.up, _dir).normalized;
             var n = 14 + _stack * 4;
             for (var i = 0; i < n; i++)

@@ -170,7 +170,7 @@ namespace FishVsHunters.match
                     using (FileStream input = File.OpenRead(candidate))
                     {
                         var serializer = new DataContractJsonSerializer(typeof(SavedMatch));
-                        var saved = (SavedMatch)serializer.ReadObject((Stream)input);
+                        var saved = (SavedMatch)serializer.ReadObject(input);
                         if (saved == null || saved.Format != 1 || saved.Fish == null)
                             throw new SerializationException("Unsupported match checkpoint.");
                         return saved;
@@ -194,7 +194,7 @@ namespace FishVsHunters.match
             using (FileStream stream = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None))
             {
                 var serializer = new DataContractJsonSerializer(typeof(SavedMatch));
-                serializer.WriteObject((Stream)stream, data);
+                serializer.WriteObject(stream, data);
                 // Flushes the data to disk before the swap, so the replacement is not left with
                 // unwritten content.
                 stream.Flush(true);
@@ -211,7 +211,7 @@ namespace FishVsHunters.match
                     using (FileStream input = File.OpenRead(path))
                     {
                         var serializer = new DataContractJsonSerializer(typeof(SavedMatch));
-                        var current = (SavedMatch)serializer.ReadObject((Stream)input);
+                        var current = (SavedMatch)serializer.ReadObject(input);
                         knownGood = current != null && current.Format == 1 && current.Fish != null;
                     }
                 }

@@ -274,8 +274,7 @@ namespace FishVsHunters.match
                 // example a reconnect that reuses the id.
                 if (!Joined.TryGetValue(owner, out known) || known != player)
                 {
-                    ulong steamId = player.SteamID;
-                    string id = steamId.ToString();
+                    string id = player.SteamID.ToString();
                     SavedFish returning;
                     if (Saved.TryGetValue(id, out returning) && FishRegistry.GetByOwner(player.Owner) == null)
                     {

@@ -456,9 +456,9 @@ namespace FishVsHunters.net
             foreach (Player player in PlayerManager.AlivePlayers)
             {
                 if (player == null || player.Owner == conn || FishRegistry.GetByOwner(player.Owner) != null) continue;
-                UnityEngine.Vector3 delta = player.Transform.position - ((UnityEngine.Component)rt.Body).transform.position;
+                UnityEngine.Vector3 delta = player.Transform.position - rt.Body.transform.position;
                 if (delta.sqrMagnitude > radius * radius) continue;
-                Server.Instance.HitPlayer(player, (int)damage, delta.normalized * (12f + stack * 4f) + UnityEngine.Vector3.up * 5f, player.Transform.position, (byte)HitDirection.Back);
+                Server.Instance.HitPlayer(player, (int)damage, delta.normalized * radius + UnityEngine.Vector3.up * 5f, player.Transform.position, (byte)HitDirection.Back);
             }
             FishNet.InstanceFinder.ServerManager.Broadcast(new S2C_Wave { BodyObjectId = rt.Body.ObjectId, Stack = (byte)stack }, true);
             UnityEngine.Debug.Log(string.Format("[FishVsHunters] TIDAL WAVE conn#{0}: stack={1}, radius={2}, damage={3}.", conn.ClientId, stack, radius, damage));
