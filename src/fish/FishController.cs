@@ -376,13 +376,13 @@ namespace FishVsHunters.fish
             TickBleed();
 
             var stats = Stats;
-            var kbWave = Keyboard.current;
-            if (kbWave != null && kbWave.spaceKey.wasPressedThisFrame) _hopPressed = true;
-            if (kbWave != null && kbWave.qKey.wasPressedThisFrame) _dashPressed = true;
+            var kb = Keyboard.current;
+            if (kb != null && kb.spaceKey.wasPressedThisFrame) _hopPressed = true;
+            if (kb != null && kb.qKey.wasPressedThisFrame) _dashPressed = true;
             // Tidal Wave: R, Primal path only.
             if (_path == EvolutionPath.Primal
                 && StackOf(MutationId.TidalWave) > 0
-                && kbWave != null && kbWave.rKey.wasPressedThisFrame
+                && kb != null && kb.rKey.wasPressedThisFrame
                 && Time.time >= _nextWaveInputTime)
             {
                 NetHub.SendWave();
@@ -390,7 +390,7 @@ namespace FishVsHunters.fish
                 // by the host.
                 _nextWaveInputTime = Time.time + 12.0f;
             }
-            if (stats.SonarUnlocked && kbWave != null && kbWave.eKey.wasPressedThisFrame && Time.time >= _nextSonarTime)
+            if (stats.SonarUnlocked && kb != null && kb.eKey.wasPressedThisFrame && Time.time >= _nextSonarTime)
             {
                 ActivateSonar(stats);
                 _nextSonarTime = Time.time + stats.SonarCooldown;
@@ -502,12 +502,12 @@ namespace FishVsHunters.fish
             UpdateFog();
             UpdateAimPreview();
 
-            var mkb = Mouse.current; var stats = Stats;
+            var mouse = Mouse.current; var stats = Stats;
             // Intelligence + holding an item: left-click does not bite.
             bool giveAwayMode = _path == EvolutionPath.Intelligence
                 && _humanPlayer != null && _humanPlayer.Holding != null
                 && _humanPlayer.Holding.HeldItem != null;
-            if (!giveAwayMode && mkb != null && mkb.leftButton.wasPressedThisFrame && Time.time >= _nextBiteTime)
+            if (!giveAwayMode && mouse != null && mouse.leftButton.wasPressedThisFrame && Time.time >= _nextBiteTime)
             {
                 DoBite(stats);
                 // The cooldown starts even when the bite hits nothing.

@@ -81,7 +81,7 @@ namespace FishVsHunters.match
             level = Mathf.Clamp(level, 1, Config.MaxLevel);
             // With no skin, a fixed base band built from config values stands in for the skin's
             // curve.
-            SkinBaseStats fallback = skin != null ? skin.Evaluate(level) : FallbackBand();
+            SkinBaseStats baseStats = skin != null ? skin.Evaluate(level) : FallbackBand();
 
             int thickSkin = StackOf(stacks, MutationId.ThickSkin);
             int armor = StackOf(stacks, MutationId.Armor);
@@ -103,18 +103,18 @@ namespace FishVsHunters.match
             int bloodScent = StackOf(stacks, MutationId.BloodScent);
 
             // Scale is computed before the initializer because Acceleration also depends on it.
-            float scale = fallback.Scale
+            float scale = baseStats.Scale
                           + growth * Config.GrowthScalePerStack.Value
                           + gigantism * Config.GigantismScaleBonus.Value;
             // Growth and Gigantism both cost turn rate; the result is floored at 30 degrees per
             // second below.
-            float turnRate = fallback.TurnSpeedDegPerSec
+            float turnRate = baseStats.TurnSpeedDegPerSec
                              + manv * Config.ManeuverabilityTurnPerStack.Value
                              - growth * Config.GrowthTurnPenaltyPerStack.Value
                              - gigantism * Config.GigantismTurnPenalty.Value;
             // Armor adds per stack but is capped at ArmorCapPercent, so stacks beyond the cap add
             // nothing.
-            float rawArmor = fallback.ArmorPercent + armor * Config.ArmorPercentPerStack.Value;
+            float rawArmor = baseStats.ArmorPercent + armor * Config.ArmorPercentPerStack.Value;
 
             // Acceleration falls with the square root of scale: scale 4 gives factor 0.5, scale 1
             // or less gives 1, and the factor never drops under 0.3, which is reached at scale
@@ -122,18 +122,18 @@ namespace FishVsHunters.match
             var stats = new CalculatedFishStats
             {
                 Level = level,
-                MaxHp = fallback.MaxHp + thickSkin * Config.ThickSkinHpPerStack.Value,
+                MaxHp = baseStats.MaxHp + thickSkin * Config.ThickSkinHpPerStack.Value,
                 ArmorPercent = Mathf.Min(rawArmor, Config.ArmorCapPercent.Value),
-                BiteDamage = fallback.BiteDamage + sharp * Config.SharpTeethDamagePerStack.Value,
+                BiteDamage = baseStats.BiteDamage + sharp * Config.SharpTeethDamagePerStack.Value,
                 BiteCooldown = Mathf.Max(Config.BiteCooldownMinimum.Value, Config.BiteCooldown.Value - jaw * Config.FastJawCooldownReductionPerStack.Value),
-                BiteRange = fallback.BiteRange * (1f + growth * 0.15f + gigantism * 0.3f),
+                BiteRange = baseStats.BiteRange * (1f + growth * 0.15f + gigantism * 0.3f),
                 BiteRadius = Config.BiteRadius.Value,
-                SwimSpeed = Mathf.Max(1f, fallback.SwimSpeed + fins * Config.FastFinsSpeedPerStack.Value),
+                SwimSpeed = Mathf.Max(1f, baseStats.SwimSpeed + fins * Config.FastFinsSpeedPerStack.Value),
                 TurnSpeedDegPerSec = Mathf.Max(30f, turnRate),
                 Acceleration = Config.SwimAcceleration.Value
                                * Mathf.Clamp(1f / Mathf.Max(1f, Mathf.Sqrt(Mathf.Max(0.1f, scale))), 0.3f, 1f),
                 Scale = Mathf.Max(0.1f, scale),
-                Mass = Mathf.Max(0.1f, fallback.Mass),
+                Mass = Mathf.Max(0.1f, baseStats.Mass),
                 MassMultiplier = 1f,
                 DashUnlocked = dash > 0,
                 DashCooldown = Mathf.Max(0.5f, Config.DashCooldown.Value - impDash * Config.ImprovedDashCooldownReductionPerStack.Value),
